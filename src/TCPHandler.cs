@@ -44,10 +44,10 @@ namespace TCPHandlerWinService
             try
             {
                 aTimer.Elapsed += OnTimedEvent;
-                // Timer.Interval is in milliseconds, so the setting's value is used as
-                // milliseconds despite its name. For example, 60 gives a 60 ms interval. A missing
-                // or non-numeric value throws and is only logged, and the timer stays off.
-                aTimer.Interval = int.Parse(ConfigurationManager.AppSettings["CheckIntervalSeconds"]);
+                // Timer.Interval is in milliseconds, so the setting's seconds are multiplied by
+                // 1000. A missing or non-numeric value throws and is only logged, and the timer
+                // stays off.
+                aTimer.Interval = int.Parse(ConfigurationManager.AppSettings["CheckIntervalSeconds"]) * 1000;
                 aTimer.Enabled = true;
             }
             catch (Exception ex)
