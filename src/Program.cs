@@ -14,9 +14,8 @@ namespace TCPHandlerWinService
 
         static void ConfigureLog4Net()
         {
-            // The file name embeds the start time, so each run writes a separate log file. "hh" is
-            // a 12-hour clock, so runs twelve hours apart within a day can produce the same name.
-            var filename = string.Format("TCPHandler_{0}", DateTime.Now.ToString("yyyy.MM.dd.hh.mm.ss"));
+            // The file name embeds the start time, so each run writes a separate log file.
+            var filename = string.Format("TCPHandler_{0}", DateTime.Now.ToString("yyyy.MM.dd.HH.mm.ss"));
 
             // This must be set before Configure so the log4net config can use the property in its
             // file path.
