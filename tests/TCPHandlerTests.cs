@@ -50,16 +50,14 @@ namespace TCPHandlerWinService.Tests
             var process = Process.Start(new ProcessStartInfo("mono", "TCPHandlerWinService.exe") { WorkingDirectory = folder, UseShellExecute = false });
             try
             {
-                string[] newMails = null;
-                var log = "";
-                for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end && (newMails == null || newMails.Length == 0); Thread.Sleep(200))
+                var newMails = new string[0];
+                for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end && newMails.Length == 0; Thread.Sleep(200))
                 {
-                    var newLog = Files(logs, "TCPHandler_*.log").Except(oldLogs).SingleOrDefault();
-                    log = newLog == null ? "" : Read(newLog);
                     newMails = Files(mails, "*").Except(oldMails).ToArray();
                 }
 
-                Assert.Contains("INFO OnStart - log4net - Configured", log);
+                // The log line is written at start, before the first tick can mail.
+                Assert.Contains("INFO OnStart - log4net - Configured", Read(Assert.Single(Files(logs, "TCPHandler_*.log").Except(oldLogs))));
                 var mail = Read(Assert.Single(newMails));
                 Assert.Contains("From: service@example.com", mail);
                 Assert.Contains("To: admin@example.com", mail);
