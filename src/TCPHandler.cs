@@ -68,11 +68,11 @@ namespace TCPHandlerWinService
             if (ip == _ipaddress)
                 return;
 
-            // The address is stored before sending. If sending throws, that change is never mailed
-            // again.
-            _ipaddress = ip;
-
             SendResetEmail(ip);
+
+            // The address is stored only after the mail is sent, so a failed send is tried again
+            // on the next tick.
+            _ipaddress = ip;
         }
 
         internal void CallOnStart()

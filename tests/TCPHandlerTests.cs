@@ -1,7 +1,12 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Configuration;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using log4net.Appender;
 using log4net.Config;
@@ -72,6 +77,37 @@ namespace TCPHandlerWinService.Tests
             {
                 process.Kill();
             }
+        }
+
+        private static void SetSmtpPort(int port)
+        {
+            ((SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp")).Network.Port = port;
+        }
+
+        [Fact]
+        public void ChangeIsMailedOnTheNextTickWhenItsSendFailed()
+        {
+            var mails = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/run/mail/new");
+            var oldMails = Files(mails, "*");
+            var handler = new TCPHandler();
+            var tick = typeof(TCPHandler).GetMethod("OnTimedEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            listener.Stop();
+            SetSmtpPort(((IPEndPoint)listener.LocalEndpoint).Port);
+            try
+            {
+                // No mail server on that port: the send fails.
+                Assert.Throws<TargetInvocationException>(() => tick.Invoke(handler, new object[] { null, null }));
+            }
+            finally
+            {
+                SetSmtpPort(8025);
+            }
+
+            tick.Invoke(handler, new object[] { null, null });
+
+            Assert.Contains("The IP Address is: 127.0.0.1", Read(Assert.Single(Files(mails, "*").Except(oldMails))));
         }
 
         [Fact]
