@@ -12,6 +12,7 @@ namespace TCPHandlerWinService
     {
         private string _ipaddress;
         private Timer aTimer = new Timer();
+        private readonly object _ipaddressLock = new object();
         private IContainer components = null;
 
         public TCPHandler()
@@ -35,7 +36,11 @@ namespace TCPHandlerWinService
                 EnableSsl = true
             };
 
-            smtp.Send(mail);
+            using (mail)
+            using (smtp)
+            {
+                smtp.Send(mail);
+            }
         }
 
         protected override void OnStart(string[] args)
@@ -63,16 +68,21 @@ namespace TCPHandlerWinService
         /// </summary>
         private void OnTimedEvent(object sender, ElapsedEventArgs e)
         {
-            var ip = IPHelper.GetExternalIp();
+            // Ticks run on pool threads and may overlap, so one at a time reads and stores the
+            // address.
+            lock (_ipaddressLock)
+            {
+                var ip = IPHelper.GetExternalIp();
 
-            if (ip == _ipaddress)
-                return;
+                if (ip == _ipaddress)
+                    return;
 
-            SendResetEmail(ip);
+                SendResetEmail(ip);
 
-            // The address is stored only after the mail is sent, so a failed send is tried again
-            // on the next tick.
-            _ipaddress = ip;
+                // The address is stored only after the mail is sent, so a failed send is tried
+                // again on the next tick.
+                _ipaddress = ip;
+            }
         }
 
         internal void CallOnStart()
