@@ -20,6 +20,7 @@ namespace TCPHandlerWinService.Tests
     public class TCPHandlerTests
     {
         private static readonly MemoryAppender Memory = new MemoryAppender();
+        private static readonly string Mails = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/run/mail/new");
 
         static TCPHandlerTests()
         {
@@ -49,16 +50,15 @@ namespace TCPHandlerWinService.Tests
         {
             var folder = AppDomain.CurrentDomain.BaseDirectory;
             var logs = Path.Combine(folder, "Logs");
-            var mails = Path.Combine(folder, "../../../../stubs/run/mail/new");
             var oldLogs = Files(logs, "TCPHandler_*.log");
-            var oldMails = Files(mails, "*");
+            var oldMails = Files(Mails, "*");
             var process = Process.Start(new ProcessStartInfo("mono", "TCPHandlerWinService.exe") { WorkingDirectory = folder, UseShellExecute = false });
             try
             {
                 var newMails = new string[0];
                 for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end && newMails.Length == 0; Thread.Sleep(200))
                 {
-                    newMails = Files(mails, "*").Except(oldMails).ToArray();
+                    newMails = Files(Mails, "*").Except(oldMails).ToArray();
                 }
 
                 // The log line is written at start, before the first tick can mail.
@@ -71,7 +71,7 @@ namespace TCPHandlerWinService.Tests
 
                 // Two more intervals of CheckIntervalSeconds (5) with the same address: no more mail.
                 Thread.Sleep(11000);
-                Assert.Single(Files(mails, "*").Except(oldMails));
+                Assert.Single(Files(Mails, "*").Except(oldMails));
             }
             finally
             {
@@ -79,22 +79,18 @@ namespace TCPHandlerWinService.Tests
             }
         }
 
-        private static void SetSmtpPort(int port)
-        {
-            ((SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp")).Network.Port = port;
-        }
-
         [Fact]
         public void ChangeIsMailedOnTheNextTickWhenItsSendFailed()
         {
-            var mails = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/run/mail/new");
-            var oldMails = Files(mails, "*");
+            var oldMails = Files(Mails, "*");
             var handler = new TCPHandler();
             var tick = typeof(TCPHandler).GetMethod("OnTimedEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+            var smtp = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+            var port = smtp.Network.Port;
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             listener.Stop();
-            SetSmtpPort(((IPEndPoint)listener.LocalEndpoint).Port);
+            smtp.Network.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             try
             {
                 // No mail server on that port: the send fails.
@@ -102,12 +98,12 @@ namespace TCPHandlerWinService.Tests
             }
             finally
             {
-                SetSmtpPort(8025);
+                smtp.Network.Port = port;
             }
 
             tick.Invoke(handler, new object[] { null, null });
 
-            Assert.Contains("The IP Address is: 127.0.0.1", Read(Assert.Single(Files(mails, "*").Except(oldMails))));
+            Assert.Contains("The IP Address is: 127.0.0.1", Read(Assert.Single(Files(Mails, "*").Except(oldMails))));
         }
 
         [Fact]
