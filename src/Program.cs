@@ -4,7 +4,6 @@ using System.ServiceProcess;
 using log4net;
 using log4net.Config;
 using TCPHandlerWinService.Extensions;
-using LogExt = TCPHandlerWinService.Extensions.LoggerExt;
 
 namespace TCPHandlerWinService
 {
