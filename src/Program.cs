@@ -29,8 +29,8 @@ namespace TCPHandlerWinService
             try
             {
                 ConfigureLog4Net();
-                var tCPHandler = new TCPHandler();
-                tCPHandler.CallOnStart();
+                var tcpHandler = new TCPHandler();
+                tcpHandler.CallOnStart();
                 // Keeps the console process alive while the timer thread does the work.
                 while (true)
                 {
